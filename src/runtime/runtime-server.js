@@ -4,6 +4,7 @@
 const http = require('http');
 const path = require('path');
 const { loadRegistry } = require('./utils/lxMusicSourceRegistry');
+const netease = require('./utils/netease');
 
 const port = Number(process.env.LEMON_RUNTIME_PORT);
 const token = process.env.LEMON_RUNTIME_TOKEN || '';
@@ -40,6 +41,16 @@ async function main() {
         sendJson(response, 200, { ok: true, providers: registry.list(url.searchParams.get('source') || 'all') });
       } else if (url.pathname === '/resolve' && request.method === 'POST') {
         sendJson(response, 200, { ok: true, ...(await registry.resolve(await readJson(request))) });
+      } else if (url.pathname === '/netease/login/qr/key') {
+        sendJson(response, 200, await netease.qrKey());
+      } else if (url.pathname === '/netease/login/qr/check') {
+        sendJson(response, 200, await netease.qrCheck(url.searchParams.get('key')));
+      } else if (url.pathname === '/netease/cloud/upload/local' && request.method === 'POST') {
+        sendJson(response, 200, await netease.uploadLocal(request));
+      } else if (url.pathname.startsWith('/netease/')) {
+        const answer = await netease.forward(url, request.method === 'POST' ? await readJson(request) : {});
+        response.writeHead(answer.statusCode, { 'Content-Type': 'application/json; charset=utf-8' });
+        response.end(answer.text);
       } else {
         sendJson(response, 404, { ok: false, error: `Unknown runtime route ${url.pathname}` });
       }
