@@ -128,8 +128,9 @@ async function handle(request, response) {
     const objectKey = decodeURIComponent(url.pathname.slice(UPLOAD_BUCKET.length + 2));
     if (nosTokens.get(request.headers['x-nos-token']) !== objectKey) return json(403, { errCode: 403, errMsg: 'token does not fit this object' });
     const bytes = await readBody(request);
-    if (md5(bytes) !== request.headers['content-md5']) return json(400, { errCode: 400, errMsg: 'Content-MD5 does not match the bytes' });
-    storedFiles.set(md5(bytes), bytes.length);
+    const bytesMd5 = md5(bytes);
+    if (bytesMd5 !== request.headers['content-md5']) return json(400, { errCode: 400, errMsg: 'Content-MD5 does not match the bytes' });
+    storedFiles.set(bytesMd5, bytes.length);
     return json(200, { requestID: newId(), offset: bytes.length, context: objectKey });
   }
   if (url.pathname === '/stub/qr/confirm' && request.method === 'POST') {

@@ -10,8 +10,8 @@ function httpError(status, message) {
 }
 
 // The name comes from the script's leading comment (`@name ...`), else its file name.
-function headerName(file, id) {
-  const header = fs.readFileSync(file, 'utf8').match(/^\s*\/\*[\s\S]*?\*\//);
+function headerName(code, id) {
+  const header = code.match(/^\s*\/\*[\s\S]*?\*\//);
   const name = header && header[0].match(/@name\s+(.+)/);
   return name ? name[1].trim() : id;
 }
@@ -23,8 +23,9 @@ async function loadRegistry(folder) {
     const id = path.basename(file, '.js');
     // One broken script leaves the others usable.
     try {
-      const { sources, handle } = await loadMusicSource(fullPath);
-      providers.push({ id, name: headerName(fullPath, id), sources, handle });
+      const code = fs.readFileSync(fullPath, 'utf8');
+      const { sources, handle } = await loadMusicSource(fullPath, code);
+      providers.push({ id, name: headerName(code, id), sources, handle });
     } catch (error) {
       console.error(`music source ${file} failed to load: ${error.message}`);
     }

@@ -3,7 +3,6 @@
 // It also holds the runtime's one outbound request function, which the NetEase part shares, so
 // LEMON_RUNTIME_UPSTREAM redirects every request that leaves the runtime.
 const crypto = require('crypto');
-const fs = require('fs');
 const http = require('http');
 const https = require('https');
 const vm = require('vm');
@@ -79,10 +78,9 @@ const utils = {
   },
 };
 
-// Runs the script and resolves once it sends `inited`: {sources, handle}, where handle(payload)
-// calls the script's request handler and resolves to what it gives.
-function loadMusicSource(file) {
-  const code = fs.readFileSync(file, 'utf8');
+// Runs the script's code and resolves once it sends `inited`: {sources, handle}, where
+// handle(payload) calls the script's request handler and resolves to what it gives.
+function loadMusicSource(file, code) {
   return new Promise((resolve, reject) => {
     let handler = null;
     const timer = setTimeout(() => reject(new Error('the script never sent inited')), 10000);
@@ -116,4 +114,4 @@ function loadMusicSource(file) {
   });
 }
 
-module.exports = { EVENT_NAMES, loadMusicSource, send };
+module.exports = { EVENT_NAMES, loadMusicSource, send, utils };

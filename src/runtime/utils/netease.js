@@ -7,7 +7,7 @@ const os = require('os');
 const path = require('path');
 const { pipeline } = require('stream/promises');
 const qrcode = require('qrcode-generator');
-const { send } = require('./lxMusicSourceRuntime');
+const { send, utils: { crypto: { md5, aesEncrypt } } } = require('./lxMusicSourceRuntime');
 const { httpError } = require('./lxMusicSourceRegistry');
 
 const EAPI_KEY = 'e82ckenh8dichen8';
@@ -16,8 +16,6 @@ const UPLOAD_BUCKET = 'jd-musicrep-privatecloud-audio-public';
 // Kept in the runtime's own folder, so a restart of the runtime keeps the sign-in.
 const COOKIE_FILE = path.join(__dirname, '..', 'netease-music-u.txt');
 
-const md5 = (data) => crypto.createHash('md5').update(data).digest('hex');
-
 function signedInToken() {
   try { return fs.readFileSync(COOKIE_FILE, 'utf8').trim(); } catch { return ''; }
 }
@@ -25,8 +23,7 @@ function signedInToken() {
 function eapiParams(url, data) {
   const json = JSON.stringify(data);
   const message = [url, json, md5(`nobody${url}use${json}md5forencrypt`)].join(EAPI_SEPARATOR);
-  const cipher = crypto.createCipheriv('aes-128-ecb', EAPI_KEY, null);
-  return Buffer.concat([cipher.update(message), cipher.final()]).toString('hex').toUpperCase();
+  return aesEncrypt(Buffer.from(message), 'aes-128-ecb', EAPI_KEY, null).toString('hex').toUpperCase();
 }
 
 // url is NetEase's /api/<path>; it is posted to /eapi/<path>. Resolves {statusCode, headers, text}.
