@@ -65,14 +65,18 @@ internal sealed class LocalMusicRuntime : IDisposable
     {
         // With retry, a failed first attempt kills the process so EnsureStartedAsync starts a
         // fresh one; a failure on the last attempt propagates rather than reaching the throw
-        // below.
+        // below. The kill runs inside the gate and only while the failed process is still the
+        // current one, so it never hits a fresh process that another caller started.
         for (var attempt = 0; attempt < (retry ? 2 : 1); attempt++)
         {
             await EnsureStartedAsync();
+            var process = _process;
             try { return await SendCoreAsync(method, path, json); }
             catch when (retry && attempt == 0)
             {
-                StopProcess();
+                await _gate.WaitAsync();
+                try { if (_process == process) StopProcess(); }
+                finally { _gate.Release(); }
                 await Task.Delay(200);
             }
         }

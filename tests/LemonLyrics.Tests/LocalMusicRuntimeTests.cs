@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using static LemonLyrics.Tests.RuntimeFixture;
 
@@ -10,8 +11,9 @@ public sealed class LocalMusicRuntimeTests(RuntimeFixture fixture)
 {
     private LocalMusicRuntime Runtime => fixture.Runtime;
 
-    private T Private<T>(string field) =>
-        (T)typeof(LocalMusicRuntime).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Runtime)!;
+    private static FieldInfo Field(string name) =>
+        typeof(LocalMusicRuntime).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!;
+    private T Private<T>(string field) => (T)Field(field).GetValue(Runtime)!;
 
     [Fact]
     public async Task StartsTheBundledRuntime() => Assert.True(await Runtime.IsReadyAsync());
@@ -74,5 +76,36 @@ public sealed class LocalMusicRuntimeTests(RuntimeFixture fixture)
         using var response = await Runtime.GetProvidersAsync("wy");
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.NotSame(node, Private<Process>("_process"));
+    }
+
+    [Fact]
+    public async Task ARequestThatFailsWhileAnotherCallerStartsNodeLeavesTheFreshNodeRunning()
+    {
+        Assert.True(await Runtime.IsReadyAsync());
+        var node = Private<Process>("_process");
+        // In place of the runtime: a port that answers the first health probe, then holds the
+        // request that follows open until the test drops it.
+        using var held = new TcpListener(IPAddress.Loopback, 0);
+        held.Start();
+        Field("_runtimePort").SetValue(Runtime, ((IPEndPoint)held.LocalEndpoint).Port);
+        var failing = Runtime.GetProvidersAsync("wy");
+        using (var probe = await held.AcceptTcpClientAsync())
+        {
+            await probe.GetStream().ReadAsync(new byte[4096]);
+            await probe.GetStream().WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray());
+        }
+        var request = await held.AcceptTcpClientAsync();
+
+        // The next caller's probe gets no answer, so it starts a fresh node; the held request
+        // fails while that node is starting.
+        var starting = Runtime.GetProvidersAsync("wy");
+        while (Private<Process?>("_process") is var current && (current is null || current == node)) await Task.Delay(5);
+        held.Stop();
+        request.Dispose();
+
+        using var started = await starting;
+        using var retried = await failing;
+        Assert.Equal(HttpStatusCode.OK, started.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, retried.StatusCode);
     }
 }
