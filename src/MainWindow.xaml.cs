@@ -499,8 +499,14 @@ public partial class MainWindow
         }
         catch (Exception error)
         {
-            response.StatusCode = 500;
-            await WriteJsonAsync(response, new { ok = false, error = error.Message });
+            // A stream that fails after its headers were sent can no longer take a status, so
+            // its response is aborted instead.
+            try
+            {
+                response.StatusCode = 500;
+                await WriteJsonAsync(response, new { ok = false, error = error.Message });
+            }
+            catch { response.Abort(); }
         }
     }
 
@@ -688,7 +694,8 @@ public partial class MainWindow
         if (value.Contains(':')) return value;
         if (!double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds)) seconds = 0;
         var minutes = (int)(seconds / 60);
-        return $"{minutes:00}:{seconds % 60:00.00}";
+        // Invariant, so the decimal separator is a dot under every culture.
+        return string.Create(CultureInfo.InvariantCulture, $"{minutes:00}:{seconds % 60:00.00}");
     }
 
     /// <summary>
@@ -722,7 +729,9 @@ public partial class MainWindow
 
         // A fresh page load may report an active line after having restored
         // the lyrics window. Always synchronise the first state explicitly.
-        if (_displayedState is not null && _displayedState.TrackKey == state.TrackKey &&
+        // During an animation the displayed state is still the old line, so a report of that
+        // line (a seek back) is queued below instead of being dropped here.
+        if (!_animating && _displayedState is not null && _displayedState.TrackKey == state.TrackKey &&
             _displayedState.Index == state.Index && _displayedState.Current == state.Current)
             return;
 

@@ -91,7 +91,7 @@ public sealed class LocalMusicRuntimeTests(RuntimeFixture fixture)
         var failing = Runtime.GetProvidersAsync("wy");
         using (var probe = await held.AcceptTcpClientAsync())
         {
-            await probe.GetStream().ReadAsync(new byte[4096]);
+            await probe.GetStream().ReadAtLeastAsync(new byte[4096], 1);
             await probe.GetStream().WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray());
         }
         var request = await held.AcceptTcpClientAsync();
