@@ -1088,12 +1088,12 @@ public partial class MainWindow
             }
             // A 3xx without a Location header also lands here and is reported as an upstream
             // error.
-            if ((int)remote.StatusCode is < 200 or >= 300)
-                throw new HttpRequestException($"音频上游返回 HTTP {(int)remote.StatusCode}");
+            if (status is < 200 or >= 300)
+                throw new HttpRequestException($"音频上游返回 HTTP {status}");
 
             // The upstream status is copied as is, so a ranged request can answer 206 with the
             // matching Content-Range.
-            response.StatusCode = (int)remote.StatusCode;
+            response.StatusCode = status;
             response.ContentType = remote.Content.Headers.ContentType?.ToString() ?? "application/octet-stream";
             if (remote.Content.Headers.ContentLength is { } contentLength) response.ContentLength64 = contentLength;
             if (remote.Content.Headers.ContentRange is not null) response.Headers["Content-Range"] = remote.Content.Headers.ContentRange.ToString();
