@@ -18,7 +18,7 @@ namespace LemonLyrics;
 /// </summary>
 internal sealed class LocalMusicRuntime : IDisposable
 {
-    private const string Version = "1.6.6";
+    internal const string Version = "1.6.6";
     private readonly SemaphoreSlim _gate = new(1, 1);
     private readonly HttpClient _client = new() { Timeout = TimeSpan.FromSeconds(85) };
     private readonly HttpClient _uploadClient = new() { Timeout = TimeSpan.FromMinutes(30) };

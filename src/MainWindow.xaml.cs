@@ -179,7 +179,7 @@ public partial class MainWindow
                 await WriteJsonAsync(response, new
                 {
                     ok = true,
-                    version = "1.6.6",
+                    version = LocalMusicRuntime.Version,
                     netease = true,
                     md5 = true,
                     aes = true,
