@@ -99,7 +99,9 @@ public sealed class LocalMusicRuntimeTests(RuntimeFixture fixture)
         // The next caller's probe gets no answer, so it starts a fresh node; the held request
         // fails while that node is starting.
         var starting = Runtime.GetProvidersAsync("wy");
-        while (Private<Process?>("_process") is var current && (current is null || current == node)) await Task.Delay(5);
+        // Bounded, so a runtime that never restarts fails the test instead of hanging the run.
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        while (Private<Process?>("_process") is var current && (current is null || current == node)) await Task.Delay(5, timeout.Token);
         held.Stop();
         request.Dispose();
 
